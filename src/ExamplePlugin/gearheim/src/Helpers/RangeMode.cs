@@ -1,0 +1,8 @@
+namespace GearHeim
+{
+    public enum RangeMode
+    {
+        Workbench = 0,
+        Distance = 1
+    }
+}
