@@ -143,4 +143,108 @@ namespace GearHeim.Tests
             Assert.Contains("(0,0) Bronze sword x1 [equipped]", host.Run("press Alpha1", "inv"));
         }
     }
+
+    public class LoadoutActionTests
+    {
+        private static Host SavedMelee(out string shown)
+        {
+            var host = new Host();
+            shown = host.Run("press L", "type Melee", "click Save gear as new", "inv");
+            return host;
+        }
+
+        [Fact]
+        public void Save_gear_as_new_stores_equipped_gear_and_hotbar()
+        {
+            var host = SavedMelee(out var shown);
+            Assert.Contains("Saved 'Melee' (5 items).", shown);
+            Assert.DoesNotContain("Bronze sword", shown.Split("> inv")[0] + host.Run("inv"));
+            Assert.Equal("Give the loadout a name first.\n", host.Run("click Save gear as new").Split("  |")[0]);
+            Assert.Contains("Saved 'Melee 2' (1 items).", host.Run("equip Crude bow", "type Melee", "click Save gear as new"));
+            Assert.Contains("You're wearing 'Melee'. Store it or save your changes to it first.", host.Run("click Equip", "type X", "click Save gear as new"));
+        }
+
+        [Fact]
+        public void Switch_brings_the_set_back_and_keeps_unsaved_gear_as_last_worn()
+        {
+            var host = SavedMelee(out _);
+            var shown = host.Run("equip Crude bow", "click Equip", "inv");
+            Assert.Contains("Switched to 'Melee'.", shown);
+            Assert.Contains("(0,0) Bronze sword x1 [equipped]\n(1,0) Wood shield x1 [equipped]\n(3,0) Flint arrow x20\n(4,0) Cooked meat x5\n", shown);
+            Assert.Contains("Leather helmet x1 [equipped]", shown);
+            Assert.Contains("| Last worn  <color=#a0a0a0>(1 items, Alpha1 + LeftAlt)</color>", shown);
+            Assert.DoesNotContain("Crude bow", host.Run("inv"));
+
+            shown = host.Run("press Escape", "press LeftAlt+Alpha1", "inv");
+            Assert.Contains("Switched to 'Last worn'.\n(0,1) Crude bow x1 [equipped]\n(2,1) Antler pickaxe x1\n", shown);
+        }
+
+        [Fact]
+        public void Switch_refusals_change_nothing()
+        {
+            var host = SavedMelee(out _);
+            host.Run("press Escape");
+            Assert.Equal("No loadout #2 here.\n", host.Run("press LeftAlt+Alpha2"));
+            foreach (var (set, message) in new (System.Action<bool>, string)[]
+            {
+                (on => host.Player.m_inAttack = on, "Can't change loadouts while fighting."),
+                (on => host.Player.m_swimming = on, "Can't change loadouts while swimming."),
+                (on => InventoryGui.instance.m_dragItem = on ? host.Item("Bow") : null, "Put down the item you're holding first."),
+            })
+            {
+                set(true);
+                Assert.Equal(message + "\n", host.Run("press LeftAlt+Alpha1"));
+                set(false);
+            }
+
+            for (var n = 0; n < 30; n++) host.Player.GetInventory().AddItem(host.Item("PickaxeAntler"));
+            Assert.Equal("Not enough inventory space: free up 1 more slot(s).\n", host.Run("press LeftAlt+Alpha1"));
+            Assert.Equal(32, host.Player.GetInventory().m_inventory.Count);
+            Assert.Contains("(5 items, Alpha1 + LeftAlt)", host.Run("press L"));
+
+            host.Run("press Escape");
+            host.Player.GetInventory().m_inventory.RemoveAll(i => i.m_dropPrefab.name == "PickaxeAntler");
+            Assert.Equal("You're already wearing 'Melee'.\n", host.Run("press LeftAlt+Alpha1", "press LeftAlt+Alpha1").Split("Switched to 'Melee'.\n")[1]);
+        }
+
+        [Fact]
+        public void Store_it_and_save_changes_put_the_worn_set_away()
+        {
+            var host = SavedMelee(out _);
+            Assert.Contains("Stored 'Melee'.", host.Run("click Equip", "click Store it"));
+            Assert.Contains("| Melee  <color=#a0a0a0>(5 items", host.Run("press L", "press L"));
+
+            var shown = host.Run("click Equip", "equip Leather helmet", "click Save changes", "inv");
+            Assert.Contains("Updated and stored 'Melee' (4 items).", shown);
+            Assert.Contains("(0,1) Leather helmet x1\n", shown);
+            Assert.All(host.Player.GetInventory().m_inventory, i => Assert.Empty(i.m_customData));
+        }
+
+        [Fact]
+        public void Delete_asks_first_and_hands_the_items_back_untagged()
+        {
+            var host = SavedMelee(out _);
+            Assert.Contains("| [Sure?]", host.Run("click Delete"));
+            for (var n = 0; n < 28; n++) host.Player.GetInventory().AddItem(host.Item("PickaxeAntler"));
+            Assert.Contains("Need 3 more free inventory slots to take 'Melee' apart.", host.Run("click Sure?", "click Delete", "click Sure?"));
+
+            host.Player.GetInventory().m_inventory.RemoveAll(i => i.m_dropPrefab.name == "PickaxeAntler");
+            Assert.Contains("Deleted 'Melee'.", host.Run("click Delete", "click Sure?"));
+            Assert.Equal(6, host.Player.GetInventory().m_inventory.Count(i => i.m_customData.Count == 0 && i.m_gridPos.y > 0));
+
+            // A worn set whose chest is gone is only forgotten.
+            host.Run("type Bow", "equip Crude bow", "click Save gear as new", "click Equip", "break", "build 5 0", "press L");
+            Assert.Contains("Deleted 'Bow'.", host.Run("click Delete", "click Sure?"));
+            Assert.Contains("| Not wearing a saved loadout", host.Run("press L", "press L"));
+        }
+
+        [Fact]
+        public void Quick_key_does_not_also_use_the_hotbar_item()
+        {
+            var host = new Host();
+            Assert.Equal("No loadout #1 here.\n", host.Run("press LeftAlt+Alpha1"));
+            Assert.Contains("(0,0) Bronze sword x1 [equipped]", host.Run("inv"));
+            Assert.Contains("(0,0) Bronze sword x1\n", host.Run("press Alpha1", "inv"));
+        }
+    }
 }
