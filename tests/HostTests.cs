@@ -16,6 +16,24 @@ namespace GearHeim.Tests
 
         public static ZDO ChestZdo(this Host host) => host.NearestChest().GetComponent<ZNetView>().GetZDO();
 
+        public static Container ChestWith(this Host host, float x, float z, ItemDrop.ItemData item)
+        {
+            var chest = host.Place(ZNetScene.instance.GetPrefab("piece_chest"), x, z).GetComponent<Container>();
+            chest.GetInventory().AddItem(item);
+            return chest;
+        }
+
+        public static int Count(this Container chest, string prefab) =>
+            chest.GetInventory().m_inventory.Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        public static Host WithSettings(string settings)
+        {
+            Directory.CreateDirectory("BepInEx/config");
+            File.WriteAllText("BepInEx/config/syvatra.GearHeim.cfg", settings);
+            try { return new Host(); }
+            finally { File.Delete("BepInEx/config/syvatra.GearHeim.cfg"); }
+        }
+
         public static PrivateArea Ward(float x, float z, long creator)
         {
             var ward = new UnityEngine.GameObject("guard_stone").AddComponent<PrivateArea>();
@@ -32,15 +50,9 @@ namespace GearHeim.Tests
         {
             var log = new StringWriter();
             var console = System.Console.Out;
-            Directory.CreateDirectory("BepInEx/config");
-            File.WriteAllText("BepInEx/config/syvatra.GearHeim.cfg", "[General]\nRange = 30\n");
             System.Console.SetOut(log);
-            try { new Host(); }
-            finally
-            {
-                System.Console.SetOut(console);
-                File.Delete("BepInEx/config/syvatra.GearHeim.cfg");
-            }
+            try { Session.WithSettings("[General]\nRange = 30\n"); }
+            finally { System.Console.SetOut(console); }
 
             Assert.Contains("GearHeim 1.0.0 loaded", log.ToString());
             Assert.Equal(RangeMode.Workbench, GearHeimPlugin.Mode.Value);
@@ -245,6 +257,92 @@ namespace GearHeim.Tests
             Assert.Equal("No loadout #1 here.\n", host.Run("press LeftAlt+Alpha1"));
             Assert.Contains("(0,0) Bronze sword x1 [equipped]", host.Run("inv"));
             Assert.Contains("(0,0) Bronze sword x1\n", host.Run("press Alpha1", "inv"));
+        }
+    }
+
+    public class RestockTests
+    {
+        [Fact]
+        public void Store_and_switch_top_stacks_up_from_chests_and_report_what_is_missing()
+        {
+            var host = new Host();
+            host.Run("press L", "type Melee", "click Save gear as new", "click Equip", "press Escape", "press Alpha5");
+            Assert.Contains("Stored 'Melee'.", host.Run("press L", "click Store it"));
+            Assert.Equal(9, host.Chest.Count("CookedMeat"));
+
+            host.Chest.GetInventory().m_inventory.Clear();
+            var shown = host.Run("click Equip", "press Escape", "press Alpha5", "press Alpha5", "press L", "click Store it");
+            Assert.Contains("(top left) 'Melee' stored incomplete. Missing: 2 Cooked meat", shown);
+
+            host.Chest.GetInventory().AddItem(host.Item("CookedMeat", 10));
+            Assert.Contains("(4,0) Cooked meat x5", host.Run("click Equip", "inv"));
+            Assert.Equal(8, host.Chest.Count("CookedMeat"));
+        }
+
+        [Fact]
+        public void Only_usable_chests_with_matching_untagged_items_are_drawn_from_nearest_first()
+        {
+            var host = new Host();
+            host.Run("press L", "type Melee", "click Save gear as new", "click Equip", "press Escape", "press Alpha5", "press Alpha5");
+            host.Chest.GetInventory().m_inventory.Clear();
+            var far = host.ChestWith(-10, -10, host.Item("CookedMeat", 5));
+            var near = host.ChestWith(2, 2, host.Item("CookedMeat", 1));
+            var skipped = new System.Collections.Generic.List<Container>();
+            for (var n = 0; n < 10; n++) skipped.Add(host.ChestWith(-12 + 2 * n, 8, host.Item("CookedMeat", 5)));
+            skipped[0].gameObject.AddComponent<TombStone>();
+            skipped[1].transform.SetParent(new UnityEngine.GameObject("ship").AddComponent<Ship>().transform);
+            skipped[2].transform.SetParent(new UnityEngine.GameObject("cart").AddComponent<Vagon>().transform);
+            skipped[3].m_rootObjectOverride = skipped[3].m_nview;
+            skipped[4].m_privacy = Container.PrivacySetting.Private;
+            skipped[4].GetComponent<Piece>().m_creator = 99;
+            skipped[5].m_inUse = true;
+            skipped[6].m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
+            skipped[7].m_checkGuardStone = true;
+            Session.Ward(-12 + 2 * 7, 8, creator: 99).m_radius = 0.5f;
+            skipped[8].GetInventory().m_inventory[0].m_quality = 2;
+            skipped[9].GetInventory().m_inventory[0].m_worldLevel = 3;
+            Tags.Set(host.ChestWith(0, 1, host.Item("CookedMeat", 5)).GetInventory().m_inventory[0], "other", 0);
+
+            Assert.Contains("Stored 'Melee'.", host.Run("press L", "click Store it"));
+            Assert.Equal((0, 4), (near.Count("CookedMeat"), far.Count("CookedMeat")));
+            Assert.All(skipped, c => Assert.Equal(5, c.Count("CookedMeat")));
+        }
+
+        [Fact]
+        public void Refill_off_takes_nothing()
+        {
+            var host = Session.WithSettings("[General]\nRefillFromChests = false\n");
+            host.Run("press L", "type Melee", "click Save gear as new", "click Equip", "press Escape", "press Alpha5");
+            Assert.Contains("Missing: 1 Cooked meat", host.Run("press L", "click Store it"));
+            Assert.Equal(10, host.Chest.Count("CookedMeat"));
+        }
+    }
+
+    public class AreaTests
+    {
+        [Fact]
+        public void Workbench_mode_joins_overlapping_workbenches_into_one_base()
+        {
+            var host = new Host();
+            foreach (var x in new[] { 35, 70 })
+            {
+                var bench = new UnityEngine.GameObject("piece_workbench").AddComponent<CraftingStation>();
+                bench.m_name = "$piece_workbench";
+                bench.transform.position = new UnityEngine.Vector3(x, 0, 0);
+            }
+            Assert.Contains("| Loadouts", host.Run("walk 85 0", "press L"));
+            Assert.Equal("You need to be in your base (near a workbench) to change loadouts.\n", host.Run("press L", "walk 95 0", "press L"));
+            Assert.Equal("No Loadout Chest in this base.\n", host.Run("walk 85 0", "break", "build 0 30", "press L").Split("gone.\n")[1]);
+        }
+
+        [Fact]
+        public void Distance_mode_counts_chests_within_range_anywhere()
+        {
+            var host = Session.WithSettings("[General]\nRangeMode = Distance\nRange = 10\n");
+            Assert.Contains("| Loadouts", host.Run("walk 12 0", "press L"));
+            Assert.Equal("No Loadout Chest in this base.\n", host.Run("press L", "walk 14 0", "press L"));
+            Assert.Equal("No Loadout Chest in this base.\n", host.Run("walk 500 500", "press L"));
+            Assert.Contains("| Loadouts", host.Run("build 505 500", "press L"));
         }
     }
 }
