@@ -345,4 +345,99 @@ namespace GearHeim.Tests
             Assert.Contains("| Loadouts", host.Run("build 505 500", "press L"));
         }
     }
+
+    public class ChestAccessTests
+    {
+        [Fact]
+        public void Actions_run_under_the_lock_and_free_it()
+        {
+            var host = new Host();
+            host.Run("press L", "type Melee", "click Save gear as new");
+            Assert.Equal((0L, Host.SessionId), (host.ChestZdo().GetLong("GearHeim.LockHolder"), host.ChestZdo().GetOwner()));
+            Assert.NotEqual(0L, host.ChestZdo().GetLong("GearHeim.LockTime"));
+        }
+
+        [Fact]
+        public void A_fresh_lock_of_another_peer_refuses_and_a_stale_one_is_taken_over()
+        {
+            var host = new Host();
+            host.ChestZdo().Set("GearHeim.LockHolder", 555L);
+            host.ChestZdo().Set("GearHeim.LockTime", ZNet.instance.GetTime().AddSeconds(-14).Ticks);
+            Assert.Contains("Someone else is using that Loadout Chest.", host.Run("press L", "type Melee", "click Save gear as new"));
+            host.ChestZdo().Set("GearHeim.LockTime", ZNet.instance.GetTime().AddSeconds(-16).Ticks);
+            Assert.Contains("Saved 'Melee' (5 items).", host.Run("click Save gear as new"));
+        }
+
+        [Fact]
+        public void An_owner_that_does_not_answer_times_out()
+        {
+            var host = new Host();
+            host.ChestZdo().SetOwner(555);
+            Assert.Equal("", host.Run("press L", "type Melee", "click Save gear as new").Split("  |")[0]);
+            Assert.StartsWith("Still waiting on the Loadout Chest...\n", host.Run("click Save gear as new"));
+            for (var n = 0; n < 99; n++) UnityEngine.Frame.Run();
+            Assert.DoesNotContain("didn't respond", host.Run("inv"));
+            Assert.StartsWith("The Loadout Chest didn't respond. Try again.\n", host.Run("press None"));
+        }
+    }
+
+    public class StorageTests
+    {
+        [Fact]
+        public void Loadouts_come_back_from_the_chest_with_items_and_tags()
+        {
+            var host = new Host();
+            host.Run("press L", "type Melee", "click Save gear as new");
+            var melee = Assert.Single(LoadoutStorage.Read(host.ChestZdo().GetByteArray("GearHeim.Loadouts")));
+            Assert.Equal(("Melee", Host.PlayerId, false), (melee.Def.Name, melee.Def.Owner, melee.CheckedOut));
+            Assert.Equal(new[] { "SwordBronze 1 0", "ShieldWood 1 1", "HelmetLeather 1 2", "ArrowFlint 20 3", "CookedMeat 5 4" },
+                melee.Items.Select(i => $"{i.m_dropPrefab.name} {i.m_stack} {Tags.EntryOf(i)}"));
+            Assert.All(melee.Items, i => Assert.Equal(melee.Def.Id, Tags.LoadoutOf(i)));
+            Assert.Equal(5, LoadoutStorage.Read(host.ChestZdo().GetByteArray("GearHeim.Loadouts"), withItems: false)[0].ItemCount);
+
+            host.Run("click Equip");
+            melee = host.NearestChest().Load()[0];
+            Assert.Equal((true, 0), (melee.CheckedOut, melee.Items.Count));
+        }
+
+        [Fact]
+        public void Data_of_another_version_is_left_untouched_and_counts_as_stored()
+        {
+            var host = new Host();
+            var data = new byte[] { 2, 0, 0, 0, 7, 7 };
+            host.ChestZdo().Set("GearHeim.Loadouts", data);
+            var shown = host.Run("press L", "type Melee", "click Save gear as new", "look", "remove");
+            Assert.Contains("Couldn't write to the Loadout Chest; nothing was changed.", shown);
+            Assert.Contains("( data unreadable )", shown);
+            Assert.Contains("The Loadout Chest can't be removed.", shown);
+            Assert.Equal(data, host.ChestZdo().GetByteArray("GearHeim.Loadouts"));
+            Assert.Contains("(0,0) Bronze sword x1 [equipped]", host.Run("inv"));
+        }
+    }
+
+    public class ProtectionTests
+    {
+        [Fact]
+        public void A_chest_holding_items_stays_and_an_empty_one_can_be_removed()
+        {
+            var host = new Host();
+            host.Run("press L", "type Melee", "click Save gear as new", "click Close");
+            Assert.Equal("The Loadout Chest can't be removed.\n", host.Run("remove"));
+            host.Run("press L", "click Equip", "click Close");
+            Assert.Equal("The Loadout Chest is gone.\n", host.Run("remove"));
+        }
+
+        [Fact]
+        public void A_broken_chest_drops_every_stored_item_untagged()
+        {
+            var host = new Host();
+            host.Run("press L", "type Melee", "click Save gear as new", "click Close");
+            var zdo = host.ChestZdo();
+            var shown = host.Run("break", "inv");
+            Assert.Equal(5, shown.Split("on the ground at (").Length - 1);
+            Assert.Contains("Flint arrow x20\n", shown);
+            Assert.DoesNotContain("(tagged)", shown);
+            Assert.Empty(zdo.GetByteArray("GearHeim.Loadouts"));
+        }
+    }
 }
