@@ -13,7 +13,7 @@ namespace UnityEngine.UI
 
     public class InputField : MonoBehaviour
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Standard }
 
         private string m_text = "";
 
