@@ -170,7 +170,7 @@ namespace GearHeim.Tests
         {
             var host = SavedMelee(out var shown);
             Assert.Contains("Saved 'Melee' (5 items).", shown);
-            Assert.DoesNotContain("Bronze sword", shown.Split("> inv")[0] + host.Run("inv"));
+            Assert.DoesNotContain("Bronze sword", shown);
             Assert.Equal("Give the loadout a name first.\n", host.Run("click Save gear as new").Split("  |")[0]);
             Assert.Contains("Saved 'Melee 2' (1 items).", host.Run("equip Crude bow", "type Melee", "click Save gear as new"));
             Assert.Contains("You're wearing 'Melee'. Store it or save your changes to it first.", host.Run("click Equip", "type X", "click Save gear as new"));
@@ -216,7 +216,8 @@ namespace GearHeim.Tests
 
             host.Run("press Escape");
             host.Player.GetInventory().m_inventory.RemoveAll(i => i.m_dropPrefab.name == "PickaxeAntler");
-            Assert.Equal("You're already wearing 'Melee'.\n", host.Run("press LeftAlt+Alpha1", "press LeftAlt+Alpha1").Split("Switched to 'Melee'.\n")[1]);
+            Assert.Equal("Switched to 'Melee'.\n", host.Run("press LeftAlt+Alpha1"));
+            Assert.Equal("You're already wearing 'Melee'.\n", host.Run("press LeftAlt+Alpha1"));
         }
 
         [Fact]
