@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
@@ -144,7 +145,8 @@ namespace GearHeim.Example
             switch (words[0])
             {
                 case "press":
-                    Frame.Run(arg.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray());
+                    var keys = KeyboardShortcut.Deserialize(arg);
+                    Frame.Run(keys.Modifiers.Prepend(keys.MainKey).ToArray());
                     break;
                 case "type":
                     var field = MenuParts<InputField>().FirstOrDefault();
