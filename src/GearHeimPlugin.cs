@@ -60,9 +60,7 @@ namespace GearHeim
         {
             PrefabManager.OnVanillaPrefabsAvailable -= AddLoadoutChest;
 
-            var prefab = ChestPrefab;
-            var basePrefab = ChestBasePrefab;
-            var piece = new CustomPiece(prefab, basePrefab, new PieceConfig
+            var piece = new CustomPiece(ChestPrefab, ChestBasePrefab, new PieceConfig
             {
                 Name = "Loadout Chest",
                 Description = "Holds your gear loadouts. Switch loadouts from anywhere within range.",
@@ -73,7 +71,7 @@ namespace GearHeim
             var clone = piece.PiecePrefab;
             if (clone == null)
             {
-                Log.LogError($"Could not clone {basePrefab}; Loadout Chest disabled.");
+                Log.LogError($"Could not clone {ChestBasePrefab}; Loadout Chest disabled.");
                 return;
             }
             var container = clone.GetComponent<Container>();

@@ -161,8 +161,7 @@ internal static class LoadoutService
 
         // The fill above may have changed the hotbar and each clone's stack, so the
         // placement is re-planned before it's used.
-        Placement landing = null;
-        var landed = PlanPlacement(player, target.Def, incoming, wornItems, 0, out landing, out error);
+        var landed = PlanPlacement(player, target.Def, incoming, wornItems, 0, out var landing, out error);
 
         target.CheckedOut = true;
         target.Items = new List<ItemDrop.ItemData>();

@@ -10,7 +10,7 @@ namespace GearHeim
         static void Postfix(Piece __instance, ref bool __result)
         {
             if (!__result) return;
-            LoadoutChest? c = __instance.GetComponent<LoadoutChest>();
+            LoadoutChest c = __instance.GetComponent<LoadoutChest>();
             if (c != null && c.HasStoredItems())
                 __result = false;
         }
@@ -21,8 +21,8 @@ namespace GearHeim
     {
         static bool Prefix(int index)
         {
-            KeyCode mainKey = (KeyCode)('0' + index);
-            foreach (BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut> entry in GearHeimPlugin.QuickKeys)
+            KeyCode mainKey = KeyCode.Alpha0 + index;
+            foreach (var entry in GearHeimPlugin.QuickKeys)
             {
                 var sc = entry.Value;
                 if (sc.MainKey == mainKey && sc.Modifiers.Any() && sc.Modifiers.All(Input.GetKey))
